@@ -29,7 +29,7 @@ public class ReadTests{
  State Update(string root,string channel){return Core.Update(root,s.Origin(channel),(t,p)=>{},m=>log+=m);}
  void Refused(string root,string channel,string message){var before=File.ReadAllText(root+"/current.json");Assert.StartsWith(message,Assert.Throws<SecurityFailure>(()=>Update(root,channel)).Message);Assert.Equal(before,File.ReadAllText(root+"/current.json"));}
  [Fact] public void UpdateDownloadsChangedFileAndSwitchesRelease(){var f=s.Files("1");var root=s.Install(s.Publish(f,1),f);var state=Update(root,s.Publish(s.Files("2"),2));
-  Assert.StartsWith("v2-",Core.LoadState(root).release);Assert.Equal(state.release,Core.LoadState(root).release);Assert.Contains("arquivos baixados: 1;",log);
+  Assert.StartsWith("v2-",state.release);Assert.Equal(state.release,Core.LoadState(root).release);Assert.Contains("arquivos baixados: 1;",log);
   var client=Core.ClientPath(root,state);Core.Verify(client,Core.Cached(root,state),null);Assert.Equal("2",File.ReadAllText(client+"/data/map.bin"));}
  [Fact] public void SameReleaseStartsWithoutChanges(){var f=s.Files("1");var c=s.Publish(f,1);var root=s.Install(c,f);Assert.Equal("original",Update(root,c).release);Assert.Contains("Sem alteracoes",log);}
  [Fact] public void RefusesDowngradeChangedSequenceAndBadDownload(){var f=s.Files("1");var root=s.Install(s.Publish(f,2),f);
