@@ -36,8 +36,8 @@ public class ReadTests{
   Refused(root,s.Publish(f,1),"Downgrade recusado.");Refused(root,s.Publish(s.Files("2"),2),"Uma sequencia nao pode mudar de conteudo.");
   var f3=s.Files("3");var c3=s.Publish(f3,3);File.WriteAllText(c3+"/blobs/"+Core.Hash(f3+"/data/map.bin"),"4");Refused(root,c3,"SHA-256 do download invalido: data/map.bin");}
  [Fact] public void OfflineVerifiesExpiredInstalledCopyAndRefusesCorruptedFile(){var f=s.Files("1");var root=s.Install(s.Publish(f,1,"2020-01-01T00:00:00Z"),f);
-  Assert.Throws<WebException>(()=>Core.Update(root,new Uri("https://localhost:1/"),(t,p)=>{},m=>{}));var state=Core.LoadState(root);Core.Verify(Core.ClientPath(root,state),Core.Cached(root,state),null);
-  File.WriteAllText(root+"/data/map.bin","2");Assert.Equal("Arquivo local corrompido: data/map.bin",Assert.Throws<SecurityFailure>(()=>Core.Verify(Core.ClientPath(root,state),Core.Cached(root,state),null)).Message);}
+  Assert.Throws<WebException>(()=>Core.Update(root,new Uri("https://localhost:1/"),(t,p)=>{},m=>{}));var state=Core.LoadState(root);var client=Core.ClientPath(root,state);var manifest=Core.Cached(root,state);Core.Verify(client,manifest,null);
+  File.WriteAllText(root+"/data/map.bin","2");Assert.Equal("Arquivo local corrompido: data/map.bin",Assert.Throws<SecurityFailure>(()=>Core.Verify(client,manifest,null)).Message);}
  [Fact] public void AdoptsLocalReleaseLyingInRoot(){var f=s.Files("1");var root=s.Install(s.Publish(f,1),f);var f2=s.Files("2");var c2=s.Publish(f2,2);File.Copy(f2+"/data/map.bin",root+"/data/map.bin",true);
   Core.AdoptLocal(root,c2);var state=Core.LoadState(root);Assert.StartsWith("local-2-",state.release);Assert.Equal(Path.GetFullPath(root),Core.ClientPath(root,state));Assert.Equal(2,Core.Cached(root,state).sequence);}
  [Fact] public void AdoptRefusesOldSequenceMismatchAndHeldLock(){var f=s.Files("1");var c=s.Publish(f,2);var root=s.Install(c,f);var c3=s.Publish(s.Files("3"),3);
