@@ -40,10 +40,10 @@ namespace Cylarel {
   public static string Safe(string root,string path){
    if(string.IsNullOrEmpty(path)||path.Length>200||path.Contains("\\")||path.StartsWith("/")||path.Contains(":"))throw new SecurityFailure("Caminho recusado: "+path);
    foreach(var p in path.Split('/'))if(p=="."||p==".."||p.Length==0||p.EndsWith(".")||p.EndsWith(" ")||p.IndexOfAny(Path.GetInvalidFileNameChars())>=0||Regex.IsMatch(p,@"^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])($|\.)",RegexOptions.IgnoreCase))throw new SecurityFailure("Nome de arquivo recusado.");
-   string full=Path.GetFullPath(Path.Combine(root,path.Replace('/',Path.DirectorySeparatorChar))),root2=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
-   // The trailing separator on root2 stops a sibling folder such as C:\Game2 from passing as
+   string full=Path.GetFullPath(Path.Combine(root,path.Replace('/',Path.DirectorySeparatorChar))),rootPrefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
+   // The trailing separator on rootPrefix stops a sibling folder such as C:\Game2 from passing as
    // inside C:\Game.
-   if(!full.StartsWith(root2,StringComparison.OrdinalIgnoreCase))throw new SecurityFailure("Caminho fora da instalacao.");
+   if(!full.StartsWith(rootPrefix,StringComparison.OrdinalIgnoreCase))throw new SecurityFailure("Caminho fora da instalacao.");
    // Walks from the result up through every parent folder and throws if any existing one is a
    // junction or symbolic link that could redirect the write.
    var cur=full;while(cur!=null){if((File.Exists(cur)||Directory.Exists(cur))&&(File.GetAttributes(cur)&FileAttributes.ReparsePoint)!=0)throw new SecurityFailure("Links de arquivos/pastas nao sao permitidos.");cur=Path.GetDirectoryName(cur);}
