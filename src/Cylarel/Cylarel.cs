@@ -84,7 +84,7 @@ namespace Cylarel {
   /// links, and the client is the install folder itself.
   /// </summary>
   public static string ClientPath(string root,State state){if(state.release=="original"||state.originalLayout){Safe(root,".cylarel-path-check");return Path.GetFullPath(root);}return Safe(root,"releases/"+state.release+"/client");}
-  public static Manifest Cached(string root,State s){string d=Safe(root,"releases/"+s.release+"/manifest.json");var m=Read(File.ReadAllBytes(d),File.ReadAllBytes(d+".sig"),false);if(m.sequence!=s.sequence)throw new SecurityFailure("Estado e versao nao coincidem.");return m;}
+  public static Manifest Cached(string root,State s){string manifestPath=Safe(root,"releases/"+s.release+"/manifest.json");var m=Read(File.ReadAllBytes(manifestPath),File.ReadAllBytes(manifestPath+".sig"),false);if(m.sequence!=s.sequence)throw new SecurityFailure("Estado e versao nao coincidem.");return m;}
   /// <summary>
   /// Registers files already in the install root as a new release. The signed manifest in the
   /// release folder must have a higher sequence than the current one, and every listed file in root
