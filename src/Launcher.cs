@@ -36,7 +36,7 @@ class Launcher:Form{
    }
    // The release is verified again right before launch, whichever path chose it.
    var m=Cylarel.Core.Cached(root,state);var client=Cylarel.Core.ClientPath(root,state);await Task.Run(()=>Cylarel.Core.Verify(client,m,Progress));Log("Iniciando "+m.version);
-   var psi=new ProcessStartInfo(Cylarel.Core.Safe(client,m.executable)){WorkingDirectory=client,UseShellExecute=false};var p=Process.Start(psi);Hide();await Task.Run(()=>p.WaitForExit());Log("Cliente encerrado: "+p.ExitCode);
+   var p=Process.Start(new ProcessStartInfo(Cylarel.Core.Safe(client,m.executable)){WorkingDirectory=client,UseShellExecute=false});Hide();await Task.Run(()=>p.WaitForExit());Log("Cliente encerrado: "+p.ExitCode);
   }catch(Exception ex){try{Log(ex.ToString());}catch{}MessageBox.Show("Nao foi possivel iniciar com seguranca.\n\n"+ex.Message+"\n\nOs arquivos da versao anterior foram preservados.","CYLAREL OT",MessageBoxButtons.OK,MessageBoxIcon.Error);}
   finally{running=false;Close();}}
  /// <summary>
