@@ -43,5 +43,5 @@ class Launcher:Form{
  /// The lock stays held until Application.Run returns, and an IOException here usually means
  /// another instance or process holds it.
  /// </summary>
- [STAThread]static void Main(){Application.EnableVisualStyles();string root=AppDomain.CurrentDomain.BaseDirectory;try{using(var l=new FileStream(Path.Combine(root,"cylarel.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){l.Lock(0,1);Application.Run(new Launcher());}}catch(IOException){MessageBox.Show("O CYLAREL OT ja esta aberto ou a pasta esta em uso.","CYLAREL OT");}}
+ [STAThread]static void Main(){Application.EnableVisualStyles();string root=AppDomain.CurrentDomain.BaseDirectory;try{using(var lockFile=new FileStream(Path.Combine(root,"cylarel.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){lockFile.Lock(0,1);Application.Run(new Launcher());}}catch(IOException){MessageBox.Show("O CYLAREL OT ja esta aberto ou a pasta esta em uso.","CYLAREL OT");}}
 }

@@ -94,7 +94,7 @@ namespace Cylarel {
   public static void AdoptLocal(string root,string release){
    // The lock file is opened with no sharing, so if another process holds it this call throws
    // IOException.
-   using(var l=new FileStream(Path.Combine(root,"cylarel.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){l.Lock(0,1);
+   using(var lockFile=new FileStream(Path.Combine(root,"cylarel.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){lockFile.Lock(0,1);
     var current=LoadState(root);
     var manifestBytes=File.ReadAllBytes(Path.Combine(release,"manifest.json"));
     var signatureBytes=File.ReadAllBytes(Path.Combine(release,"manifest.json.sig"));
