@@ -46,7 +46,7 @@ public class ReadTests{
   using(new FileStream(root+"/cylarel.lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))Assert.Throws<IOException>(()=>Core.AdoptLocal(root,c3));}
  /// <summary>The launcher is started under the tests' X display while this process holds its lock; its dialog is answered with Return.</summary>
  [Fact] public void SecondLauncherIsRefusedWhileLockIsHeld(){var f=s.Files("1");var root=s.Install(s.Publish(f,1),f);
-  using(var l=new FileStream(root+"/cylarel.lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){l.Lock(0,1);var p=Stubs.Start("mono",Stubs.Quote(root+"/Launcher.exe"));
+  using(var lockFile=new FileStream(root+"/cylarel.lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){lockFile.Lock(0,1);var p=Stubs.Start("mono",Stubs.Quote(root+"/Launcher.exe"));
    for(int i=0;i<60&&!p.WaitForExit(500);i++)Stubs.Run("xdotool","key Return");Assert.True(p.HasExited);}
   Assert.False(Directory.Exists(root+"/logs"));}
 }
